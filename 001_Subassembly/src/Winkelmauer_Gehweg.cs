@@ -105,9 +105,7 @@ namespace Subassembly
 				System.CodeDom.Compiler.CompilerResults cr = provider.CompileAssemblyFromSource(compilerParams, new string[1]{sourceCodes});
 				if(cr.Errors.HasErrors)
 				{
-					// Errors.ToString gives only the collection's type name, not the individual
-					// compiler messages.
-					throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+					throw new System.ApplicationException("Failed to compile assembly from source!" + string.Join(System.Environment.NewLine, new System.Collections.ArrayList(cr.Errors).ToArray()));
 				}
 			}
 		}

@@ -112,7 +112,7 @@ namespace Subassembly
                 {
                     // A compile error propagates out of the static constructor, so every later use
                     // of this class fails with a type initialization exception.
-                    throw new ApplicationException("Failed to compile assembly from source!" + result.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, new System.Collections.ArrayList(result.Errors).ToArray()));
                 }
             }
         }
