@@ -71,8 +71,7 @@ namespace Subassembly
 		}
 
 		/// <summary>
-		/// Any load or lookup failure is swallowed, leaving fields null or partly set; callers see
-		/// it only later as an exception on Invoke.
+		/// A load or lookup failure is thrown on with its cause, out of the static constructor.
 		/// </summary>
 		private static void InitializeMethods(string dllFile)
 		{
@@ -89,8 +88,9 @@ namespace Subassembly
 				_GetOutputParametersMethod = subassemblyType.GetMethod("GetOutputParameters");
 				_subassemblyProxy = System.Activator.CreateInstance(subassemblyType);
 			}
-			catch(System.Exception)
+			catch(System.Exception ex)
 			{
+				throw new System.ApplicationException("Failed to load the proxy " + dllFile + "!", ex);
 			}
 		}
 

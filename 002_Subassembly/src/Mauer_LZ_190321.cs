@@ -83,8 +83,8 @@ namespace Subassembly
             {
                 // this next step by-passes creating an AppDomain and marshalling objects across domain boundaries. 
                 Assembly dll = Assembly.LoadFrom(dllFile);
-                // The type lookup throws when the class is missing; the empty catch below swallows
-                // that and any load failure, leaving every cached method and the instance null.
+                // The type lookup throws when the class is missing; the catch below throws that and
+                // any load failure on with its cause.
                 Type targetType = dll.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Mauer_LZ_190321", true);
                 _DrawMethod = targetType.GetMethod("Draw");
                 _GetLogicalNamesMethod = targetType.GetMethod("GetLogicalNames");
@@ -94,8 +94,9 @@ namespace Subassembly
                 // Create an instance of the reference type.
                 _subassemblyProxy = Activator.CreateInstance(targetType);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load the proxy " + dllFile + "!", ex);
             }
         }
 
@@ -117,7 +118,7 @@ namespace Subassembly
             }
         }
 		/// <summary>
-		/// Each call forwards to the loaded instance; if initialization failed, the cached method
+		/// Each call forwards to the loaded instance; if no proxy was loaded, the cached method
 		/// is null and the call throws.
 		/// </summary>
 		public void Draw()
