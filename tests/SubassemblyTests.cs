@@ -19,8 +19,8 @@ namespace Subassembly.Tests
 
 		public static TheoryData<string, string, string> Subassemblies = new TheoryData<string, string, string>
 		{
-			{ "001_Subassembly", "Winkelmauer_Gehweg", "4d325a8055114ac3bce2bf764e2e1d6f" },
-			{ "002_Subassembly", "Mauer_LZ_190321", "3002bce4f6db421e9eae4fea77120a08" },
+			{ "Winkelmauer_Gehweg", "Winkelmauer_Gehweg", "4d325a8055114ac3bce2bf764e2e1d6f" },
+			{ "Mauer_LZ_190321", "Mauer_LZ_190321", "3002bce4f6db421e9eae4fea77120a08" },
 		};
 
 		public SubassemblyTests()
