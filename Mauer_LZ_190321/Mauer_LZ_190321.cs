@@ -30,8 +30,8 @@ namespace Subassembly
             string proxyDll = Path.Combine(currentPath, "3002bce4f6db421e9eae4fea77120a08_Proxy.dll");
 
             // Only need to recompile the proxy dll file if it doesn't exist or it's older than the proxy dll template.
-            string dllPath = Path.GetDirectoryName(Application.ExecutablePath);
-            string templateFile = Path.Combine(dllPath, "ProxyDllTemplate.tpl");
+            string executableDir = Path.GetDirectoryName(Application.ExecutablePath);
+            string templateFile = Path.Combine(executableDir, "ProxyDllTemplate.tpl");
 
 
             bool needRecompile = false;
@@ -104,11 +104,11 @@ namespace Subassembly
         {
             // The third argument keeps the compiled assembly on disk at outputDLLPath rather than
             // only in memory.
-            CompilerParameters perameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true); //true - save to disk
-            perameters.GenerateExecutable = false; // will be a dll file
+            CompilerParameters parameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true); //true - save to disk
+            parameters.GenerateExecutable = false; // will be a dll file
             using (Microsoft.CSharp.CSharpCodeProvider cProvider = new Microsoft.CSharp.CSharpCodeProvider())
             {
-                CompilerResults result = cProvider.CompileAssemblyFromSource(perameters, sourceCodes);
+                CompilerResults result = cProvider.CompileAssemblyFromSource(parameters, sourceCodes);
                 if (result.Errors.HasErrors)
                 {
                     // A compile error propagates out of the static constructor, so every later use

@@ -20,8 +20,8 @@ namespace Subassembly
 			_GetInputParametersMethod = null;
 			_GetOutputParametersMethod = null;
 			
-			string entryAssembly = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-			string dllFile = System.IO.Path.Combine(entryAssembly, "4d325a8055114ac3bce2bf764e2e1d6f_Proxy.dll");
+			string assemblyDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+			string dllFile = System.IO.Path.Combine(assemblyDir, "4d325a8055114ac3bce2bf764e2e1d6f_Proxy.dll");
 			
 			string implDir = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
 			string dllTemplateFileName = System.IO.Path.Combine(implDir, "ProxyDllTemplate.tpl");
