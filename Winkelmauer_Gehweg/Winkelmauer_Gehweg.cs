@@ -78,10 +78,9 @@ namespace Subassembly
 			try
 			{
 				System.Reflection.Assembly impAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
-				string fullName = string.Format("Autodesk.SubassemblyComposer.CivilRuntime.Winkelmauer_Gehweg");
 				// Passing true makes a missing type throw here, landing in the catch instead of
 				// yielding null.
-				System.Type subassemblyType = impAssembly.GetType(fullName,true);
+				System.Type subassemblyType = impAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Winkelmauer_Gehweg",true);
 				_DrawMethod = subassemblyType.GetMethod("Draw");
 				_GetLogicalNamesMethod = subassemblyType.GetMethod("GetLogicalNames");
 				_GetInputParametersMethod = subassemblyType.GetMethod("GetInputParameters");
