@@ -102,9 +102,8 @@ namespace Subassembly
 
         static private void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // The third argument keeps the compiled assembly on disk at outputDLLPath rather than
-            // only in memory.
-            CompilerParameters parameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true); //true - save to disk
+            // The third argument requests debug information; outputDLLPath is where the dll is saved.
+            CompilerParameters parameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             parameters.GenerateExecutable = false; // will be a dll file
             using (Microsoft.CSharp.CSharpCodeProvider cProvider = new Microsoft.CSharp.CSharpCodeProvider())
             {
