@@ -17,10 +17,10 @@ namespace Subassembly.Tests
 		private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 		private readonly string _template;
 
-		public static TheoryData<string, string, string> Subassemblies = new TheoryData<string, string, string>
+		public static TheoryData<string, string> Subassemblies = new TheoryData<string, string>
 		{
-			{ "Winkelmauer_Gehweg", "Winkelmauer_Gehweg", "4d325a8055114ac3bce2bf764e2e1d6f" },
-			{ "Mauer_LZ_190321", "Mauer_LZ_190321", "3002bce4f6db421e9eae4fea77120a08" },
+			{ "Winkelmauer_Gehweg", "4d325a8055114ac3bce2bf764e2e1d6f" },
+			{ "Mauer_LZ_190321", "3002bce4f6db421e9eae4fea77120a08" },
 		};
 
 		public SubassemblyTests()
@@ -38,12 +38,12 @@ namespace Subassembly.Tests
 			Directory.Delete(_folder, true);
 		}
 
-		private (int ExitCode, string Output) Run(string folder, string className)
+		private (int ExitCode, string Output) Run(string className)
 		{
 			string dll = Path.Combine(_folder, className + ".dll");
 			if (!File.Exists(dll))
 			{
-				File.Copy(Path.Combine(Root, folder, "bin", Configuration, "net48", className + ".dll"), dll);
+				File.Copy(Path.Combine(Root, className, "bin", Configuration, "net48", className + ".dll"), dll);
 			}
 			var start = new ProcessStartInfo("mono", $"Host.exe {className}.dll Subassembly.{className}")
 			{
@@ -60,9 +60,9 @@ namespace Subassembly.Tests
 
 		[Theory]
 		[MemberData(nameof(Subassemblies))]
-		public void FirstRunBuildsProxyAndForwardsTheFourCalls(string folder, string className, string guid)
+		public void FirstRunBuildsProxyAndForwardsTheFourCalls(string className, string guid)
 		{
-			var (exitCode, output) = Run(folder, className);
+			var (exitCode, output) = Run(className);
 
 			Assert.Equal(0, exitCode);
 			Assert.True(File.Exists(Path.Combine(_folder, guid + "_Proxy.dll")));
@@ -73,18 +73,18 @@ namespace Subassembly.Tests
 
 		[Theory]
 		[MemberData(nameof(Subassemblies))]
-		public void ProxyIsKeptUntilTheTemplateIsNewer(string folder, string className, string guid)
+		public void ProxyIsKeptUntilTheTemplateIsNewer(string className, string guid)
 		{
 			string proxyDll = Path.Combine(_folder, guid + "_Proxy.dll");
-			Run(folder, className);
+			Run(className);
 			DateTime built = File.GetLastWriteTime(proxyDll);
 
-			Assert.Equal(0, Run(folder, className).ExitCode);
+			Assert.Equal(0, Run(className).ExitCode);
 			Assert.Equal(built, File.GetLastWriteTime(proxyDll));
 
 			File.WriteAllText(_template, File.ReadAllText(_template).Replace("%Version_Proxy%", "%Version_Proxy% edited"));
 			File.SetLastWriteTime(_template, built.AddMinutes(1));
-			var (exitCode, output) = Run(folder, className);
+			var (exitCode, output) = Run(className);
 
 			Assert.Equal(0, exitCode);
 			Assert.Contains($"Draw {className} {guid}.xaml 12.0.842.0 edited", output);
@@ -92,12 +92,12 @@ namespace Subassembly.Tests
 
 		[Theory]
 		[MemberData(nameof(Subassemblies))]
-		public void ProxyWithoutTemplateLoadsNothingAndCallsFail(string folder, string className, string guid)
+		public void ProxyWithoutTemplateLoadsNothingAndCallsFail(string className, string guid)
 		{
-			Run(folder, className);
+			Run(className);
 			File.Delete(_template);
 
-			var (exitCode, output) = Run(folder, className);
+			var (exitCode, output) = Run(className);
 
 			Assert.NotEqual(0, exitCode);
 			Assert.Contains("NullReferenceException", output);
@@ -106,11 +106,11 @@ namespace Subassembly.Tests
 
 		[Theory]
 		[MemberData(nameof(Subassemblies))]
-		public void TemplateThatDoesNotCompileReportsTheCompilerErrors(string folder, string className, string guid)
+		public void TemplateThatDoesNotCompileReportsTheCompilerErrors(string className, string guid)
 		{
 			File.WriteAllText(_template, "garbage {");
 
-			var (exitCode, output) = Run(folder, className);
+			var (exitCode, output) = Run(className);
 
 			Assert.NotEqual(0, exitCode);
 			Assert.Contains("TypeInitializationException", output);
